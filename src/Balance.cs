@@ -19,7 +19,6 @@ using UnityEngine;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using UnityEngine.SceneManagement;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -194,7 +193,7 @@ namespace Dow4Balance
 
         // Cost edits the file makes to one entry: resource, amount and line.
 
-        internal static List<(int, float, int)> CostsFor(string kind, string id)
+        internal static List<(int res, float amount, int line)> CostsFor(string kind, string id)
         {
             // Matches kind case-insensitively but id exactly; for example "Unit marine cost.power
             // = 40" gives (1, 40, its line).

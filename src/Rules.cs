@@ -224,7 +224,7 @@ internal static class Rules
     /// The kind check ignores case; an empty argument list is not an ability.
     /// </summary>
     static bool IsAbility(Rule r) { return r.Args.Length > 0 && r.Args[0].Equals("Ability", StringComparison.OrdinalIgnoreCase); }
-    static bool Data(Rule r) { return false; }
+    static bool Data(Rule r) { return r.Type == "near-structure"; }
     /// <summary>
     /// Ability lines edit ExecutionConditions; every other kind edits Conditions.
     /// </summary>

@@ -35,7 +35,7 @@ namespace Dow4Balance.Tests
             Assert.False(Ran("build 1 f1_con_barracks"));
             Assert.True(Ran("build 2 f1_con_barracks"));
             Assert.True(Ran("build 1 f1_con_power_relay"));
-            Play.Run("wait 1.875");
+            Play.Run("wait 1.75");
             Assert.True(Ran("build 1 f1_con_barracks"));
         }
 

@@ -86,7 +86,7 @@ namespace Game
                 }
                 if (!Play(a)) Console.WriteLine("unknown command '" + line.Trim() + "'; " + Usage);
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is KeyNotFoundException)
+            catch (Exception e)
             {
                 Console.WriteLine("cannot read '" + line.Trim() + "' (" + e.Message + "); " + Usage);
             }

@@ -136,8 +136,9 @@ namespace Dow4Balance
             if (!File.Exists(FilePath)) { Name = "none"; Hash = "-"; Plugin.Note("no balance.txt, nothing to change"); return; }
             var bytes = File.ReadAllBytes(FilePath);
             Name = "unnamed";
-            // The split is on '\n' only; the Trim below strips the '\r' that CRLF files leave.
-            var lines = Encoding.UTF8.GetString(bytes).Split('\n');
+            // The split is on '\n' only; the Trim below strips the '\r' that CRLF files leave. A
+            // byte-order mark that an editor saves is dropped first, since Trim keeps it.
+            var lines = Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF').Split('\n');
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i].Trim();

@@ -245,10 +245,12 @@ namespace Dow4Balance
         internal static void Draw()
         {
             // Take whatever is waiting first of all.
-            string got = pending;
+            // It is cleared in the same step, so a message that Show stores meanwhile waits for
+            // the next draw.
+            string got = System.Threading.Interlocked.Exchange(ref pending, null);
             // A new message replaces the current one and restarts a 3.5-second window, measured in
             // real time so the game's time scale does not change it.
-            if (got != null) { pending = null; text = got; until = UnityEngine.Time.realtimeSinceStartup + 3.5f; }
+            if (got != null) { text = got; until = UnityEngine.Time.realtimeSinceStartup + 3.5f; }
 
             if (text == null || UnityEngine.Time.realtimeSinceStartup > until) return;
 

@@ -35,6 +35,9 @@ namespace Dow4Balance.Tests
 
             Play.Start("# a comment\n\nname Test\n\nunit f1_unit_trooper_squad _maxHealth = 150\n", "wait 3");
             Assert.Equal(hash, Balance.Hash);
+            // Saved by an editor with a byte-order mark before the name line.
+            Play.Start("\uFEFFname Test\nUnit f1_unit_trooper_squad _maxHealth = 150\n", "wait 3");
+            Assert.Equal(("Test", hash, 0), (Balance.Name, Balance.Hash, Balance.Errors));
             Play.Start("name Test\nUnit f1_unit_trooper_squad _maxHealth = 151\n", "wait 3");
             Assert.NotEqual(hash, Balance.Hash);
 

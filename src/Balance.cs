@@ -757,7 +757,7 @@ namespace Dow4Balance
                         if (s == null) continue;
                         // The stored element is a base-class wrapper, so its runtime class name
                         // decides whether it is a build option.
-                        string tn = ((Il2CppSystem.Object)((Il2CppObjectBase)s).Cast<Il2CppSystem.Object>()).GetIl2CppType().Name;
+                        string tn = ((Il2CppObjectBase)s).Cast<Il2CppSystem.Object>().GetIl2CppType().Name;
                         if (tn != "UnitBuildOptionSimulationData" && tn != "ReserveBuildOptionSimulationData") continue;
                         var bo = CastTo(s, tn);
                         if ((string)Member(bo, "UnitIdentifier") == c.Id) yield return bo;

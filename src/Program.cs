@@ -109,7 +109,7 @@ namespace Dow4Balance
                 // name. When they differ and Balance.TypeFor knows that name, the generic Cast is
                 // invoked through reflection to get a wrapper of the derived type. Any failure
                 // returns the object unchanged.
-                string declared = ((Il2CppSystem.Reflection.MemberInfo)il.Cast<Il2CppSystem.Object>().GetIl2CppType()).Name;
+                string declared = il.Cast<Il2CppSystem.Object>().GetIl2CppType().Name;
                 if (declared != o.GetType().Name)
                 {
                     var t = Balance.TypeFor(declared);

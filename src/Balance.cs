@@ -396,8 +396,7 @@ namespace Dow4Balance
         {
             // Reflection Invoke wraps errors in TargetInvocationException; the inner exception
             // carries the message worth logging.
-            var t = ex as TargetInvocationException;
-            return t?.InnerException ?? ex;
+            return (ex as TargetInvocationException)?.InnerException ?? ex;
         }
 
         // --- lookup ---
@@ -698,23 +697,21 @@ namespace Dow4Balance
             key = char.ToUpperInvariant(key[0]) + key.Substring(1);
             if (value is float)
             {
-                float f = (float)value;
                 object[] args = { key, 0f };
                 // Only an override that already exists is updated; none is created, and only float
                 // and int values are handled.
                 if ((bool)so.GetType().GetMethod("TryGetFloatOverride").Invoke(so, args))
                 {
-                    so.GetType().GetMethod("SetFloatOverride").Invoke(so, new object[] { key, f });
+                    so.GetType().GetMethod("SetFloatOverride").Invoke(so, new object[] { key, value });
                     c.OverrideNote = " (skirmish override " + Show(args[1]) + " also set)";
                 }
             }
             else if (value is int)
             {
-                int i = (int)value;
                 object[] args = { key, 0 };
                 if ((bool)so.GetType().GetMethod("TryGetIntOverride").Invoke(so, args))
                 {
-                    so.GetType().GetMethod("SetIntOverride").Invoke(so, new object[] { key, i });
+                    so.GetType().GetMethod("SetIntOverride").Invoke(so, new object[] { key, value });
                     c.OverrideNote = " (skirmish override " + Show(args[1]) + " also set)";
                 }
             }
@@ -775,8 +772,7 @@ namespace Dow4Balance
 
         static object CastTo(object d, string name)
         {
-            var ct = TypeFor(name);
-            return typeof(Il2CppObjectBase).GetMethod("Cast").MakeGenericMethod(ct).Invoke(d, null);
+            return typeof(Il2CppObjectBase).GetMethod("Cast").MakeGenericMethod(TypeFor(name)).Invoke(d, null);
         }
 
         static string SetCost(Change c)

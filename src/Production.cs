@@ -74,8 +74,8 @@ namespace Dow4Balance
                 {
                     if (o == null) continue;
                     // Only a non-null return is recorded as a change.
-                    string seen = Balance.SetCostArray(o, c.res, c.amount);
-                    if (seen != null) changed.Add($"line {c.line} {seen}");
+                    string note = Balance.SetCostArray(o, c.res, c.amount);
+                    if (note != null) changed.Add($"line {c.line} {note}");
                 }
 
             Once("construction " + id + ": " + (changed.Count == 0 ? "no matching resource" : string.Join(", ", changed)));

@@ -208,16 +208,16 @@ internal static class Rules
     /// </summary>
     internal static bool Drifted()
     {
-        bool done = false;
+        bool reopened = false;
         foreach (Rule r in rules.Where(r => r.Done && Data(r)))
         {
             try
             {
-                if (Find(Owner(r), Field(r), Marker(r)) < 0) { r.Done = false; done = true; }
+                if (Find(Owner(r), Field(r), Marker(r)) < 0) { r.Done = false; reopened = true; }
             }
             catch { }
         }
-        return done;
+        return reopened;
     }
 
     /// <summary>

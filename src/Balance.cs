@@ -251,13 +251,6 @@ namespace Dow4Balance
             return changes.Any(c => !c.Failed && c.Kind.Equals(kind, StringComparison.OrdinalIgnoreCase) && c.Path.StartsWith("cost.", StringComparison.OrdinalIgnoreCase));
         }
 
-        internal static string SetCostArray(object arr, int res, float value)
-        {
-            // Returns the "old -> new" note, or null when the array has no element of that
-            // resource.
-            return SetCostIn(arr, res, value);
-        }
-
         /// <summary>
         /// Rule counts are added so progress covers both changes and rules.
         /// </summary>
@@ -496,9 +489,7 @@ namespace Dow4Balance
             throw new Exception(o.GetType().Name + " has no field '" + name + "'");
         }
 
-        internal static void SetMemberPublic(object o, string name, object value) { SetMember(o, name, value); }
-
-        static void SetMember(object o, string name, object value)
+        internal static void SetMember(object o, string name, object value)
         {
             var p = o.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
             if (p != null) { p.SetValue(o, value); return; }
@@ -808,9 +799,9 @@ namespace Dow4Balance
             return notes.Count == 0 ? null : string.Join(", ", notes);
         }
 
-        // Returns null when the array has no cost of that resource.
+        // Returns the "old -> new" note, or null when the array has no cost of that resource.
 
-        static string SetCostIn(object arr, int res, float value)
+        internal static string SetCostIn(object arr, int res, float value)
         {
             // Only the first element of the requested resource is changed.
             int n = (int)arr.GetType().GetProperty("Length").GetValue(arr);

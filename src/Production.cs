@@ -74,7 +74,7 @@ namespace Dow4Balance
                 {
                     if (o == null) continue;
                     // Only a non-null return is recorded as a change.
-                    string note = Balance.SetCostArray(o, c.res, c.amount);
+                    string note = Balance.SetCostIn(o, c.res, c.amount);
                     if (note != null) changed.Add($"line {c.line} {note}");
                 }
 

@@ -300,7 +300,7 @@ internal static class Rules
         var next = new Il2CppReferenceArray<AbstractConditionData>(n + 1);
         for (int i = 0; i < n; i++) next[i] = current[i];
         next[n] = block;
-        Balance.SetMemberPublic(owner, field, next);
+        Balance.SetMember(owner, field, next);
 
         return $"{r.Args[0]} {r.Args[1]} {field} {n} -> {n + 1} (within {range} m of {string.Join(", ", ids)})";
     }
